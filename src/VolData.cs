@@ -3,7 +3,6 @@ using Zcu.Mve.Core;
 using System.Xml;
 using System.Reflection;
 using System.Globalization;
-using System.Windows.Forms;
 using Zcu.Mve.Visualization;
 
 namespace FenteLix
@@ -402,5 +401,4 @@ namespace FenteLix
         }
         #endregion
     }
-    public enum CoordinatePlane { XY, YZ, XZ };
 }
