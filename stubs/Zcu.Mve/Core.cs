@@ -71,7 +71,7 @@ namespace Zcu.Mve.Core
         protected bool IsAllDataSame()
         {
             IDataObject[] current = inPorts.Select(p => p.Link?.Data).ToArray();
-            bool same = lastInputs != null && current.SequenceEqual(lastInputs, ReferenceEqualityComparer.Instance);
+            bool same = lastInputs != null && current.Zip(lastInputs, ReferenceEquals).All(equal => equal);
             lastInputs = current;
             return same;
         }
@@ -81,13 +81,6 @@ namespace Zcu.Mve.Core
         public abstract void Execute();
         public abstract void WriteConfig(XmlElement config);
         public abstract void ReadConfig(XmlElement config);
-
-        sealed class ReferenceEqualityComparer : IEqualityComparer<IDataObject>
-        {
-            public static readonly ReferenceEqualityComparer Instance = new ReferenceEqualityComparer();
-            public bool Equals(IDataObject a, IDataObject b) => ReferenceEquals(a, b);
-            public int GetHashCode(IDataObject o) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(o);
-        }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
