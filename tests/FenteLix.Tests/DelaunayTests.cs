@@ -63,6 +63,28 @@ namespace FenteLix.Tests
             Assert.Empty(((UnstrGrid)Output(reader)).Cells);
         }
 
+        [Theory]
+        [InlineData("0 0 0", "1 0 0", "0 1 0")]
+        [InlineData("0 0 0", "1 1 1", "2 2 2", "3 3 3", "5 5 5")]
+        [InlineData("0 0 0", "1 0 0", "0 0 1", "1 0 1", "2 0 3")]
+        [InlineData("0 0 1", "1 0 0", "0 1 0", "1 1 -1")]
+        public void PointsSpanningNoTetrahedronGiveAnEmptyValidGrid(params string[] points)
+        {
+            PointReader reader = new PointReader { FileName = PointsFile(points) };
+            DelaunayTetrahedralization delaunay = new DelaunayTetrahedralization();
+            TetrahedraValidator validator = new TetrahedraValidator { PrintData = false };
+            Link(reader, "output", delaunay, "input");
+            Link(delaunay, "output", validator, "input");
+            Execute(reader);
+            Execute(delaunay);
+            string output = Execute(validator);
+
+            UnstrGrid grid = (UnstrGrid)Output(delaunay);
+            Assert.Equal(0, grid.GetCells("Tetrahedrons").Count);
+            Assert.Equal(0, grid.GetCellAttrs("Tetrahedrons", "Neighbors").Count);
+            Assert.Contains("Validation finished with no errors.", output);
+        }
+
         [Fact]
         public void DelaunayStoresNeighboursUnderNeighAttName()
         {
