@@ -70,6 +70,10 @@ int CreateDT(void *slots[8])
         in.pointlist[3 * i + 1] = ys[i];
         in.pointlist[3 * i + 2] = zs[i];
     }
+    // TetGen drops repeated points and numbers its output points anew; each keeps the input
+    // index given here as its marker.
+    in.pointmarkerlist = new int[n];
+    for (int i = 0; i < n; i++) in.pointmarkerlist[i] = i;
     int count = 0;
     try {
         if (SpansTetrahedron(in.pointlist, n)) tetrahedralize((char *)"Qn", &in, &out);
@@ -79,7 +83,7 @@ int CreateDT(void *slots[8])
     for (int k = 0; k < 8; k++) output[k].resize(count);
     for (int i = 0; i < count; i++) {
         for (int j = 0; j < 4; j++) {
-            output[j][i] = out.tetrahedronlist[4 * i + j];
+            output[j][i] = out.pointmarkerlist[out.tetrahedronlist[4 * i + j]];
             int neighbour = out.neighborlist[4 * i + j];
             output[4 + j][i] = neighbour < 0 ? OLDNONBR : neighbour;
         }

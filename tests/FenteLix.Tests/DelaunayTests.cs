@@ -63,6 +63,24 @@ namespace FenteLix.Tests
             Assert.Empty(((UnstrGrid)Output(reader)).Cells);
         }
 
+        [Fact]
+        public void RepeatedPointLeavesTetrahedraOnTheInputPoints()
+        {
+            string[] points = { "1 1 1", "0 0 0", "0 0 0", "1 0 0", "0 1 0", "0 0 1" };
+            PointReader reader = new PointReader { FileName = PointsFile(points) };
+            DelaunayTetrahedralization delaunay = new DelaunayTetrahedralization();
+            TetrahedraValidator validator = new TetrahedraValidator { PrintData = false };
+            Link(reader, "output", delaunay, "input");
+            Link(delaunay, "output", validator, "input");
+            Execute(reader);
+            Execute(delaunay);
+            string output = Execute(validator);
+
+            UnstrGrid grid = (UnstrGrid)Output(delaunay);
+            Assert.Equal(0.5, grid.GetCells("Tetrahedrons").Cast<Tetrahedron>().Sum(t => Volume(grid.Points, t)), 9);
+            Assert.Contains("Validation finished with no errors.", output);
+        }
+
         [Theory]
         [InlineData("0 0 0", "1 0 0", "0 1 0")]
         [InlineData("0 0 0", "1 1 1", "2 2 2", "3 3 3", "5 5 5")]
