@@ -28,12 +28,11 @@ namespace FenteLix.Tests
             return Math.Abs(TetrahedraValidator.Determinant(m)) / 6;
         }
 
-        [Theory]
-        [InlineData(nameof(GeneralPosition), 64.0 / 6)]
-        [InlineData(nameof(Grid3x3x3), 8.0)]
-        public void ReaderDelaunayValidatorBuildConsistentTetrahedra(string pointSet, double hullVolume)
+        /// <summary>Runs PointReader, DelaunayTetrahedralization and TetrahedraValidator, linked as a host
+        /// links them, on the points; returns the reader's grid, the tetrahedralized grid and what the
+        /// validator printed.</summary>
+        static (UnstrGrid read, UnstrGrid grid, string output) ReadTetrahedralizeValidate(string[] points)
         {
-            string[] points = pointSet == nameof(GeneralPosition) ? GeneralPosition : Grid3x3x3;
             PointReader reader = new PointReader { FileName = PointsFile(points) };
             DelaunayTetrahedralization delaunay = new DelaunayTetrahedralization();
             TetrahedraValidator validator = new TetrahedraValidator { PrintData = false };
@@ -42,8 +41,16 @@ namespace FenteLix.Tests
             Execute(reader);
             Execute(delaunay);
             string output = Execute(validator);
+            return ((UnstrGrid)Output(reader), (UnstrGrid)Output(delaunay), output);
+        }
 
-            UnstrGrid grid = (UnstrGrid)Output(delaunay);
+        [Theory]
+        [InlineData(nameof(GeneralPosition), 64.0 / 6)]
+        [InlineData(nameof(Grid3x3x3), 8.0)]
+        public void ReaderDelaunayValidatorBuildConsistentTetrahedra(string pointSet, double hullVolume)
+        {
+            string[] points = pointSet == nameof(GeneralPosition) ? GeneralPosition : Grid3x3x3;
+            var (read, grid, output) = ReadTetrahedralizeValidate(points);
             Tetrahedron[] tetras = grid.GetCells("Tetrahedrons").Cast<Tetrahedron>().ToArray();
             int[][] cells = tetras.Select(t => new[] { t.V1, t.V2, t.V3, t.V4 }).ToArray();
             double[][] neighbours = grid.GetCellAttrs("Tetrahedrons", "Neighbors").Cast<Zcu.Mve.Numerics.VectorND>().Select(v => v.Values).ToArray();
@@ -60,23 +67,14 @@ namespace FenteLix.Tests
                     Assert.Equal(3, cells[i].Where((v, k) => k != j).Intersect(cells[n]).Count());
                 }
             Assert.Contains("Validation finished with no errors.", output);
-            Assert.Empty(((UnstrGrid)Output(reader)).Cells);
+            Assert.Empty(read.Cells);
         }
 
         [Fact]
         public void RepeatedPointLeavesTetrahedraOnTheInputPoints()
         {
             string[] points = { "1 1 1", "0 0 0", "0 0 0", "1 0 0", "0 1 0", "0 0 1" };
-            PointReader reader = new PointReader { FileName = PointsFile(points) };
-            DelaunayTetrahedralization delaunay = new DelaunayTetrahedralization();
-            TetrahedraValidator validator = new TetrahedraValidator { PrintData = false };
-            Link(reader, "output", delaunay, "input");
-            Link(delaunay, "output", validator, "input");
-            Execute(reader);
-            Execute(delaunay);
-            string output = Execute(validator);
-
-            UnstrGrid grid = (UnstrGrid)Output(delaunay);
+            var (_, grid, output) = ReadTetrahedralizeValidate(points);
             Assert.Equal(0.5, grid.GetCells("Tetrahedrons").Cast<Tetrahedron>().Sum(t => Volume(grid.Points, t)), 9);
             Assert.Contains("Validation finished with no errors.", output);
         }
@@ -88,16 +86,7 @@ namespace FenteLix.Tests
         [InlineData("0 0 1", "1 0 0", "0 1 0", "1 1 -1")]
         public void PointsSpanningNoTetrahedronGiveAnEmptyValidGrid(params string[] points)
         {
-            PointReader reader = new PointReader { FileName = PointsFile(points) };
-            DelaunayTetrahedralization delaunay = new DelaunayTetrahedralization();
-            TetrahedraValidator validator = new TetrahedraValidator { PrintData = false };
-            Link(reader, "output", delaunay, "input");
-            Link(delaunay, "output", validator, "input");
-            Execute(reader);
-            Execute(delaunay);
-            string output = Execute(validator);
-
-            UnstrGrid grid = (UnstrGrid)Output(delaunay);
+            var (_, grid, output) = ReadTetrahedralizeValidate(points);
             Assert.Equal(0, grid.GetCells("Tetrahedrons").Count);
             Assert.Equal(0, grid.GetCellAttrs("Tetrahedrons", "Neighbors").Count);
             Assert.Contains("Validation finished with no errors.", output);
