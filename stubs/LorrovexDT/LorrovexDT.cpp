@@ -65,15 +65,15 @@ int CreateDT(void *slots[8])
     int n = (int)xs.size();
     in.numberofpoints = n;
     in.pointlist = new REAL[3 * n];
+    // TetGen drops repeated points and numbers its output points anew; each keeps the input
+    // index given here as its marker.
+    in.pointmarkerlist = new int[n];
     for (int i = 0; i < n; i++) {
         in.pointlist[3 * i] = xs[i];
         in.pointlist[3 * i + 1] = ys[i];
         in.pointlist[3 * i + 2] = zs[i];
+        in.pointmarkerlist[i] = i;
     }
-    // TetGen drops repeated points and numbers its output points anew; each keeps the input
-    // index given here as its marker.
-    in.pointmarkerlist = new int[n];
-    for (int i = 0; i < n; i++) in.pointmarkerlist[i] = i;
     int count = 0;
     try {
         if (SpansTetrahedron(in.pointlist, n)) tetrahedralize((char *)"Qn", &in, &out);
