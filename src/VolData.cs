@@ -259,19 +259,19 @@ namespace FenteLix
                             {
                                 rd.Read();
                                 val = rd.ReadContentAsString();
-                                startX = int.Parse(val);
+                                startX = double.Parse(val, CultureInfo.InvariantCulture);
                             }
                             else if (rd.Name.Trim().ToLower() == "y")
                             {
                                 rd.Read();
                                 val = rd.ReadContentAsString();
-                                startY = int.Parse(val);
+                                startY = double.Parse(val, CultureInfo.InvariantCulture);
                             }
                             else if (rd.Name.Trim().ToLower() == "z")
                             {
                                 rd.Read();
                                 val = rd.ReadContentAsString();
-                                startZ = int.Parse(val);
+                                startZ = double.Parse(val, CultureInfo.InvariantCulture);
                             }
                             rd.Read();
                         }
@@ -286,19 +286,19 @@ namespace FenteLix
                             {
                                 rd.Read();
                                 val = rd.ReadContentAsString();
-                                stepX = int.Parse(val);
+                                stepX = double.Parse(val, CultureInfo.InvariantCulture);
                             }
                             else if (rd.Name.Trim().ToLower() == "y")
                             {
                                 rd.Read();
                                 val = rd.ReadContentAsString();
-                                stepY = int.Parse(val);
+                                stepY = double.Parse(val, CultureInfo.InvariantCulture);
                             }
                             else if (rd.Name.Trim().ToLower() == "z")
                             {
                                 rd.Read();
                                 val = rd.ReadContentAsString();
-                                stepZ = int.Parse(val);
+                                stepZ = double.Parse(val, CultureInfo.InvariantCulture);
                             }
                             rd.Read();
                         }
@@ -331,7 +331,7 @@ namespace FenteLix
                                         throw new Exception("Error in XML file in voxel structure");
                                     }
                                     val = rd.ReadContentAsString();
-                                    int tmpD = int.Parse(val);
+                                    double tmpD = double.Parse(val, CultureInfo.InvariantCulture);
                                     voxels[x, y, z] = tmpD;
                                     counter++;
                                     rd.Read();
@@ -362,25 +362,25 @@ namespace FenteLix
 
             wr.WriteStartElement("position");
             wr.WriteStartElement("x");
-            wr.WriteString(startX.ToString());
+            wr.WriteString(startX.ToString(ifp));
             wr.WriteEndElement();
             wr.WriteStartElement("y");
-            wr.WriteString(startY.ToString());
+            wr.WriteString(startY.ToString(ifp));
             wr.WriteEndElement();
             wr.WriteStartElement("z");
-            wr.WriteString(startZ.ToString());
+            wr.WriteString(startZ.ToString(ifp));
             wr.WriteEndElement();
             wr.WriteEndElement();
 
             wr.WriteStartElement("step");
             wr.WriteStartElement("x");
-            wr.WriteString(stepX.ToString());
+            wr.WriteString(stepX.ToString(ifp));
             wr.WriteEndElement();
             wr.WriteStartElement("y");
-            wr.WriteString(stepY.ToString());
+            wr.WriteString(stepY.ToString(ifp));
             wr.WriteEndElement();
             wr.WriteStartElement("z");
-            wr.WriteString(stepZ.ToString());
+            wr.WriteString(stepZ.ToString(ifp));
             wr.WriteEndElement();
             wr.WriteEndElement();
 
@@ -393,11 +393,12 @@ namespace FenteLix
                     for (int z = 0; z < resolutionZ; z++)
                     {
                         wr.WriteStartElement("v");
-                        wr.WriteString(voxels[x, y, z].ToString());
+                        wr.WriteString(voxels[x, y, z].ToString(ifp));
                         wr.WriteEndElement();
                     }
                 }
             }
+            wr.WriteEndElement();
         }
         #endregion
     }
