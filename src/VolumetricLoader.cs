@@ -138,9 +138,9 @@ namespace FenteLix
         {
             int headerLen, rez, zslic, vel, bpp;
 
-            // The stream is not closed here, so the file stays open after reading.
-            FileStream fs = File.OpenRead(fileName);
-            BinaryReader br = new BinaryReader(fs);
+            // The stream is closed when reading ends, whether it succeeds or throws.
+            using FileStream fs = File.OpenRead(fileName);
+            using BinaryReader br = new BinaryReader(fs);
             //in some other verison of a file there may be other data that px, py, pz in these values I didn't find any useful features
             int tag = ReadValue(br);
 
@@ -213,6 +213,7 @@ namespace FenteLix
             catch (Exception e)
             {
                 Console.WriteLine("Exception occured in VolumetricLoader: " + e);
+                throw;
             }
         }
         #endregion
