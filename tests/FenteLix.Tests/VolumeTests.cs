@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml;
 using Xunit;
 using Zcu.Mve.Numerics;
@@ -59,16 +61,19 @@ namespace FenteLix.Tests
         [Fact]
         public void LoaderRereadsUnchangedFilePortOnlyWithReload()
         {
+            string file = WriteVolume(2, 2, 2, F);
             VolumetricLoader loader = new VolumetricLoader();
-            Feed(loader, "file", new MveString(WriteVolume(2, 2, 2, F)));
+            Feed(loader, "file", new MveString(file));
             Execute(loader);
             var first = Output(loader);
             Execute(loader);
             Assert.Same(first, Output(loader));
 
+            // The file is written anew between runs, which needs the loader to have closed it.
+            File.Copy(WriteVolume(3, 2, 2, F), file, true);
             loader.Reload = true;
             Execute(loader);
-            Assert.NotSame(first, Output(loader));
+            AssertHoldsF((VolData)Output(loader), 3, 2, 2);
         }
 
         [Theory]
@@ -189,18 +194,29 @@ namespace FenteLix.Tests
         public void VolDataWriteThenReadGivesTheSameVolume()
         {
             VolData vd = MakeVolume(2, 3, 4);
-            vd.StartY = -3;
-            vd.StepZ = 2;
-            StringWriter text = new StringWriter();
-            XmlTextWriter wr = new XmlTextWriter(text) { Formatting = Formatting.Indented };
-            wr.WriteStartDocument();
-            wr.WriteStartElement("data");
-            vd.WriteData(wr);
-            wr.WriteEndDocument();
+            vd.StartY = -2.5;
+            vd.StepZ = 0.5;
+            vd.Voxels[1, 2, 3] = 0.25;
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            // A culture whose decimal separator is a comma, on the machine that saves and loads.
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                StringWriter text = new StringWriter();
+                XmlTextWriter wr = new XmlTextWriter(text) { Formatting = Formatting.Indented };
+                wr.WriteStartElement("data");
+                vd.WriteData(wr);
+                wr.WriteEndElement();
 
-            VolData back = Read(text.ToString());
-            AssertHoldsF(back, 2, 3, 4);
-            Assert.Equal(new double[] { 0, -3, 0, 1, 1, 2 }, new[] { back.StartX, back.StartY, back.StartZ, back.StepX, back.StepY, back.StepZ });
+                VolData back = Read(text.ToString());
+                Assert.Equal(new[] { 2, 3, 4 }, new[] { back.ResolutionX, back.ResolutionY, back.ResolutionZ });
+                Assert.Equal(vd.Voxels.Cast<double>(), back.Voxels.Cast<double>());
+                Assert.Equal(new double[] { 0, -2.5, 0, 1, 1, 0.5 }, new[] { back.StartX, back.StartY, back.StartZ, back.StepX, back.StepY, back.StepZ });
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Theory]
