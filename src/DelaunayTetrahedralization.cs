@@ -180,9 +180,8 @@ internal class DelaunayTetrahedralization : Module {
 	public override void Execute() {
 		try {
 			// The mesh is rebuilt only when the input changed or the neighbour name was edited
-			// since the last run.
+			// since the last run, or the last run did not finish.
 			if (IsAllDataSame() && !changed) return;
-			changed = false;
 			// The work is done on a deep copy so the cells and attribute added here never reach
 			// the upstream grid.
 			UnstrGrid grid = (UnstrGrid)GetInput("input").DeepCopy();
@@ -194,6 +193,7 @@ internal class DelaunayTetrahedralization : Module {
 			Delaunay(grid);
 
 			SetOutput("output", grid);
+			changed = false;
 		} catch (Exception e) {
 			Console.WriteLine("Exception occured in DelaunayTetrahedralization: " + e);
 		}

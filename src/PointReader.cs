@@ -92,6 +92,8 @@ internal class PointReader : Module {
 		catch (Exception e) {
 			throw new Exception("Cannot open input file " + fileName, e);
 		}
+		// Disposed when LoadInput returns or throws, so a malformed line does not keep the file open.
+		using StreamReader openedInput = input;
 	
         // The decimal separator is fixed to "." so values parse the same way whatever the
         // machine's culture.
@@ -137,7 +139,7 @@ internal class PointReader : Module {
 			}
 		}
 		
-	    // A second count line opens the value section; it is parsed on its own and may differ from
+	    // A second count line opens the value section; it is parsed on its own and must equal
 	    // the number of points.
 	    line = input.ReadLine();
 	    if (line == null) throw new Exception ("Input file: missing number of Points on the first line.");
@@ -150,6 +152,7 @@ internal class PointReader : Module {
 			throw new Exception ("Input file: incorrect format of the number of the points on the first line.", e); 
 		
 		}
+	    if (numOfPoints != points.Count) throw new Exception ("Input file: the number of values differs from the number of points.");
 
 	        UniformDataArray values = new UniformDataArray(typeof(Scalar), numOfPoints);
 

@@ -394,6 +394,7 @@ namespace FenteLix
                     }
                     pointId++;
                 }
+            bmp.Dispose();
             //Adds points to TriangleMesh
         tm.Points = points;
         //adds values to the TriangleMesh

@@ -73,12 +73,23 @@ namespace FenteLix
         // -----------------------------------------------------------------
         public override bool Equals(object obj)
         {
-            // This cast throws for any object that is not a Tri.
-            Tri tri = (Tri)obj;
+            // Null and any object that is not a Tri are not equal.
+            Tri tri = obj as Tri;
+            if (tri == null)
+                return false;
             // Matching is by vertex set, so any ordering of the same three indices compares equal.
             if (tri.Contains(this.a) && tri.Contains(this.b) && tri.Contains(this.c))
                 return true;
             return false;
+        }
+
+        // -----------------------------------------------------------------
+        // GetHashCode()
+        // -----------------------------------------------------------------
+        public override int GetHashCode()
+        {
+            // Taken from the sorted key, so triangles that Equals matches hash alike.
+            return GetHashString().GetHashCode();
         }
 
         // -----------------------------------------------------------------
