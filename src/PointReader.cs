@@ -186,7 +186,7 @@ internal class PointReader : Module {
 
 	public override void Execute() {
         // A linked "file" port wins over the FileName property, and the name read from it is
-        // written into fileName.
+        // written through FileName, which clears the grid, so a load that fails is tried again.
         OutPort fileLink = GetInPort("file").Link;
         if (fileLink != null)
         {
@@ -196,7 +196,7 @@ internal class PointReader : Module {
                 return;
             MveString fileStr;
             fileStr = (MveString)GetInput("file");
-            fileName = fileStr.Value;
+            FileName = fileStr.Value;
             grid = LoadInput(fileName);
             SetOutput("output", grid); 
         }

@@ -199,8 +199,9 @@ namespace FenteLix
                         return;
                     MveString ms = (MveString)GetInput("file");
                     // A file name on the input port replaces the configured fileName, and
-                    // WriteConfig later stores that replaced name.
-                    fileName = ms.Value;
+                    // WriteConfig later stores that replaced name. The setter clears data, so a
+                    // load that fails is tried again on the next run.
+                    FileName = ms.Value;
                     data = ReadVolData(fileName);
                     SetOutput("output", data);
                 }
