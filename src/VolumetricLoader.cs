@@ -120,12 +120,11 @@ namespace FenteLix
         /// <returns>Readed value.</returns>
         private int ReadValue(BinaryReader br)
         {
-            byte[] array1 = br.ReadBytes(4);
+            byte[] bytes = br.ReadBytes(4);
             // Reads four bytes as a big-endian integer with the most significant byte first. For
             // bytes 00 00 01 02 it returns 258. If fewer than four bytes remain, the indexing
             // throws.
-            int t = array1[0] * 256 * 256 * 256 + array1[1] * 256 * 256 + array1[2] * 256 + array1[3];
-            return t;
+            return bytes[0] * 256 * 256 * 256 + bytes[1] * 256 * 256 + bytes[2] * 256 + bytes[3];
         }
 
         /// <summary>
@@ -136,7 +135,7 @@ namespace FenteLix
         /// <returns>Volumetric data</returns>
         public VolData ReadVolData(string fileName)
         {
-            int headerLen, rez, zslic, vel, bpp;
+            int headerLen, resolutionX, resolutionY, resolutionZ, bpp;
 
             // The stream is closed when reading ends, whether it succeeds or throws.
             using FileStream fs = File.OpenRead(fileName);
@@ -145,11 +144,11 @@ namespace FenteLix
             int tag = ReadValue(br);
 
 
-            //velocity (lenght of header)
+            //length of header
             headerLen = ReadValue(br);
-            rez = ReadValue(br);
-            zslic = ReadValue(br);
-            vel = ReadValue(br);
+            resolutionX = ReadValue(br);
+            resolutionY = ReadValue(br);
+            resolutionZ = ReadValue(br);
             bpp = ReadValue(br);
 
 
@@ -161,21 +160,21 @@ namespace FenteLix
                 br.ReadByte();
 
 
-            VolData vd = new VolData(rez, zslic, vel);
+            VolData vd = new VolData(resolutionX, resolutionY, resolutionZ);
             // Voxels are stored with x changing fastest, then y, then z.
-            for (int z = 0; z < vel; z++)
+            for (int z = 0; z < resolutionZ; z++)
             {
-                for (int y = 0; y < zslic; y++)
+                for (int y = 0; y < resolutionY; y++)
                 {
-                    for (int x = 0; x < rez; x++)
+                    for (int x = 0; x < resolutionX; x++)
                         //if bpp is 8 only byte is read and stored in a voxel
                         vd.Voxels[x, y, z] = (bpp == 8) ? br.ReadByte() :  br.ReadInt16();
                 }
             }
 
-            vd.ResolutionX = rez;
-            vd.ResolutionY = zslic;
-            vd.ResolutionZ = vel;
+            vd.ResolutionX = resolutionX;
+            vd.ResolutionY = resolutionY;
+            vd.ResolutionZ = resolutionZ;
             
             return vd;
         }
