@@ -142,13 +142,12 @@ namespace FenteLix
                 VolData vd = (VolData)GetInput("input");
 
                 //initialization
-                int pocPthoda = vd.ResolutionX * vd.ResolutionY * vd.ResolutionZ;
                 UnstrGrid us = new UnstrGrid();
                 List<Point3D> points = new List<Point3D>();
                 List<Scalar> vals = new List<Scalar>();
 
                 //extracting points and their values
-                int pocAll = 0;
+                int numOfPoints = 0;
                 // Each axis keeps indices 0, s, 2s, and so on. With resolution 10 and step 3 that
                 // gives 0, 3, 6, 9, so 4 points per axis and 64 points in all.
                 for (int x = 0; x < vd.ResolutionX; x += stepOfSelection)
@@ -160,16 +159,16 @@ namespace FenteLix
                             Point3D pt = new Point3D(vd.StartX + vd.StepX * x, vd.StartY + vd.StepY * y, vd.StartZ + vd.StepZ * z);
                             points.Add(pt);
                             vals.Add(new Scalar(vd.Voxels[x, y, z]));
-                            pocAll++;
+                            numOfPoints++;
                         }
                
                 //creating proper storage (array) for points and values
-                UniformDataArray pArr = new UniformDataArray(typeof(Point3D), pocAll);
-                UniformDataArray vArr = new UniformDataArray(typeof(Scalar), pocAll);
+                UniformDataArray pArr = new UniformDataArray(typeof(Point3D), numOfPoints);
+                UniformDataArray vArr = new UniformDataArray(typeof(Scalar), numOfPoints);
 
                 //adding values from list to storages
                 //saving points to a UnstructuredGrid
-                for (int i = 0; i < pocAll; i++)
+                for (int i = 0; i < numOfPoints; i++)
                 {
                     pArr[i] = points[i];
                     vArr[i] = vals[i];
