@@ -19,7 +19,7 @@ internal class DelaunayTetrahedralization : Module {
     private String neighAttName = "";
 
     [DllImport("LorrovexDT.dll", EntryPoint = "CreateDT", CallingConvention = CallingConvention.Cdecl)]
-    public static extern int CreateDT([In, Out] IntPtr[] triangles);
+    public static extern int CreateDT([In, Out] IntPtr[] outputArrays);
 	[DllImport("LorrovexDT.dll", EntryPoint = "DestroyOutput", CallingConvention = CallingConvention.Cdecl)]
 	public static extern void DestroyDT();
 
@@ -81,8 +81,8 @@ internal class DelaunayTetrahedralization : Module {
         Point3D p;
 
         // allocate storage for return values
-        IntPtr[] triangles = new IntPtr[8];
-        int numTriangles = -1;
+        IntPtr[] outputArrays = new IntPtr[8];
+        int numTetrahedra = -1;
 
 
 		// The input size is passed before the coordinate arrays, and X, Y and Z go over in that
@@ -116,28 +116,28 @@ internal class DelaunayTetrahedralization : Module {
 
         Console.WriteLine("Creating Delaunay tetrahedronization ");
         // CreateDT returns the cell count and fills the eight slots with native int arrays: slots
-        // 0 to 3 hold the four vertex indices, slots 4 to 7 the neighbour data.
-        numTriangles = CreateDT(triangles);
+        // 0 to 3 hold the four vertex indices, slots 4 to 7 the neighbours opposite those vertices.
+        numTetrahedra = CreateDT(outputArrays);
         Console.WriteLine("DT created ...");
 
         // copy data into output
-        UniformDataArray cells = new UniformDataArray(typeof(Tetrahedron), numTriangles);
+        UniformDataArray cells = new UniformDataArray(typeof(Tetrahedron), numTetrahedra);
 
-		UniformDataArray nbrs = new UniformDataArray(typeof(VectorND), numTriangles);
+		UniformDataArray nbrs = new UniformDataArray(typeof(VectorND), numTetrahedra);
 		unsafe
 		{
 			// These pointers stay readable only until DestroyDT runs, so every value is copied
 			// into managed arrays inside this loop.
-			int* Acs = (int*)triangles[0].ToPointer();
-			int* Bcs = (int*)triangles[1].ToPointer();
-			int* Ccs = (int*)triangles[2].ToPointer();
-			int* Dcs = (int*)triangles[3].ToPointer();
+			int* Acs = (int*)outputArrays[0].ToPointer();
+			int* Bcs = (int*)outputArrays[1].ToPointer();
+			int* Ccs = (int*)outputArrays[2].ToPointer();
+			int* Dcs = (int*)outputArrays[3].ToPointer();
 
-			int* Loc = (int*)triangles[4].ToPointer();
-			int* Glob = (int*)triangles[5].ToPointer();
-			int* OppPL = (int*)triangles[6].ToPointer();
-			int* OppGL = (int*)triangles[7].ToPointer();
-			for (int i = 0; i < numTriangles; ++i)
+			int* NbrAs = (int*)outputArrays[4].ToPointer();
+			int* NbrBs = (int*)outputArrays[5].ToPointer();
+			int* NbrCs = (int*)outputArrays[6].ToPointer();
+			int* NbrDs = (int*)outputArrays[7].ToPointer();
+			for (int i = 0; i < numTetrahedra; ++i)
 			{
 				int a = Acs[i];
 				int b = Bcs[i];
@@ -146,21 +146,21 @@ internal class DelaunayTetrahedralization : Module {
 
 				cells[i] = new Tetrahedron(a, b, c, d);
 
-				int TLoc = Loc[i];
-				int TGlob = Glob[i];
-				int OLoc = OppPL[i];
-				int OGlob = OppGL[i];
+				int nbrA = NbrAs[i];
+				int nbrB = NbrBs[i];
+				int nbrC = NbrCs[i];
+				int nbrD = NbrDs[i];
 
 				// The native side writes OLDNONBR where a link is missing; it is mapped to NONBR
 				// (-1) so the stored attribute uses one fixed "no neighbour" value.
-				if (TLoc == OLDNONBR) TLoc = NONBR;
-				if (TGlob == OLDNONBR) TGlob = NONBR;
-				if (OLoc == OLDNONBR) OLoc = NONBR;
-				if (OGlob == OLDNONBR) OGlob = NONBR;
+				if (nbrA == OLDNONBR) nbrA = NONBR;
+				if (nbrB == OLDNONBR) nbrB = NONBR;
+				if (nbrC == OLDNONBR) nbrC = NONBR;
+				if (nbrD == OLDNONBR) nbrD = NONBR;
 
 				// Each cell's neighbour vector holds the four values read from slots 4 to 7 at
 				// this index, in that order, with the missing marker already mapped to NONBR.
-				VectorND nbr = new VectorND(new double[4] { TLoc, TGlob, OLoc, OGlob });
+				VectorND nbr = new VectorND(new double[4] { nbrA, nbrB, nbrC, nbrD });
 				nbrs[i] = nbr;
 			}
 		}
@@ -172,8 +172,8 @@ internal class DelaunayTetrahedralization : Module {
         if (this.neighAttName == "") neighAttName = "Neighbors"; else neighAttName = this.neighAttName;
         grid.AddCellAttrs("Tetrahedrons", neighAttName, nbrs);
 
-        // DestroyDT comes after the copy loop and the AddCells calls, so no pointer from the
-        // triangles array is read once it runs.
+        // DestroyDT comes after the copy loop and the AddCells calls, so no pointer from
+        // outputArrays is read once it runs.
         DestroyDT();
     }
 
