@@ -286,13 +286,13 @@ namespace FenteLix
             //array for points
             UniformDataArray points = new UniformDataArray(typeof(Point3D), numOfPoints);
             //array for values of the points
-            Zcu.Mve.Visualization.UniformDataArray values = debugMode ? new UniformDataArray(typeof(ColorRGBA), numOfPoints) : new UniformDataArray(typeof(Scalar), numOfPoints);
+            UniformDataArray values = debugMode ? new UniformDataArray(typeof(ColorRGBA), numOfPoints) : new UniformDataArray(typeof(Scalar), numOfPoints);
 
             //array for triangles
             UniformDataArray triangles = new UniformDataArray(typeof(Triangle), numOfTriangles);
 
             //local variables
-            int pointId = 0, triangleId = 0, bmpId;
+            int pointId = 0, triangleId = 0;
             //weight that is utilized in linear interpolation
             double weight;
 
@@ -316,17 +316,13 @@ namespace FenteLix
             System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(resArray1, resArray2);
 #endregion
             
-            bmpId = 0;
-            // Number of points used as the progress denominator, so the reported fraction runs
-            // from 0 up to just under 1.
-            int numPtsForPrb = resArray1 * resArray2;
-            
             //foreach voxel that is utilized in planar slice
             for (int x = 0;x<resArray1;x++)
                 for (int y = 0; y < resArray2; y++)
                 {
-                    //report progress for the current module
-                    ProgressInfo((float)bmpId++/(float)numPtsForPrb);
+                    //report progress for the current module; with the number of points as the
+                    //denominator the reported fraction runs from 0 up to just under 1
+                    ProgressInfo((float)pointId / numOfPoints);
                     //dependind on selected plane get values of two voxels that are coplanar with plane of slicing.
                     //z, az - values of voxels coplanar with plane of slicing
                     double z = 0, az = 0;
@@ -423,8 +419,7 @@ namespace FenteLix
                 changed = false;
 
                 //read input data and position
-                VolData vd = (VolData)GetInput("input");
-                this.data = vd;
+                data = (VolData)GetInput("input");
                 
                 // The position input arrives as a Scalar and is converted to double.
                 double position = (double)(Scalar)GetInput("position");
