@@ -99,7 +99,7 @@ internal class PointReader : Module {
         // machine's culture.
         NumberFormatInfo numberFormatProvider = new NumberFormatInfo();
         numberFormatProvider.NumberDecimalSeparator = ".";
-        IFormatProvider provider = (IFormatProvider)numberFormatProvider;
+        IFormatProvider provider = numberFormatProvider;
 
 	    
 	    string line = input.ReadLine();
@@ -166,7 +166,7 @@ internal class PointReader : Module {
 
 				val = double.Parse(line, provider);
 		
-				values[i] = new Scalar(val);;
+				values[i] = new Scalar(val);
 			} 	catch (Exception e) {
 				throw new Exception ("Input file: There is something wrong in an input point number " + i + ".", e );
 			}
