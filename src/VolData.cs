@@ -331,8 +331,7 @@ namespace FenteLix
                                         throw new Exception("Error in XML file in voxel structure");
                                     }
                                     val = rd.ReadContentAsString();
-                                    double tmpD = double.Parse(val, CultureInfo.InvariantCulture);
-                                    voxels[x, y, z] = tmpD;
+                                    voxels[x, y, z] = double.Parse(val, CultureInfo.InvariantCulture);
                                     counter++;
                                     rd.Read();
                                 }
