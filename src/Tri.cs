@@ -111,5 +111,5 @@ namespace FenteLix
             return copy;
         }
 
-    } // Triangle
+    } // Tri
 } // namespace
